@@ -140,18 +140,6 @@ namespace Lormedex.HDNE
 			listenerThread.Name = "TCP Listener Thread";
 
 			listenerThread.Start();
-
-			Thread connectionWatch = new Thread( new ThreadStart( ConnectionWatch));
-
-			connectionWatch.Name = "ConnectionWatch Thread";
-
-			connectionWatch.Start();
-
-			Thread recordWatch = new Thread( new ThreadStart( RecordWatch));
-
-			recordWatch.Name = "RecordWatch Thread";
-
-			recordWatch.Start();
 		}
 
 		public void ConnectionWatch()
@@ -221,6 +209,18 @@ namespace Lormedex.HDNE
 			_tcpListener.Start();
 
 			_accepting = true;
+
+			Thread connectionWatch = new Thread( new ThreadStart( ConnectionWatch));
+
+			connectionWatch.Name = "ConnectionWatch Thread";
+
+			connectionWatch.Start();
+
+			Thread recordWatch = new Thread( new ThreadStart( RecordWatch));
+
+			recordWatch.Name = "RecordWatch Thread";
+
+			recordWatch.Start();
 
 			if( _log.IsInfoEnabled) _log.Info( "HDNE Server: Listening on port - " + _port);
 			Container.AddLogMsg( "HDNE Server: Listening on port - " + _port);

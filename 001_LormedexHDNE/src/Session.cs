@@ -46,7 +46,6 @@ namespace Lormedex.HDNE
 		public void StateReset()
 		{
 			((CmdHandlerGETFILESIZE) _commandHandlers["GET_FILE_SIZE"]).FileSize = 0;
-			((CmdHandlerGETFILESIZE) _commandHandlers["GET_SIZE"]).FileSize = 0;
 		}
 
 		// Setup the command handlers in this implementation of the command pattern
@@ -57,7 +56,7 @@ namespace Lormedex.HDNE
 			_commandHandlers.Add( "VERSION",            new CmdHandlerVERSION()); // nothing to do but response
 			_commandHandlers.Add( "START",              new CmdHandlerSTART());
 			_commandHandlers.Add( "SWITCH",             new CmdHandlerSWITCH());
-			_commandHandlers.Add( "GET_SIZE",           new CmdHandlerGETFILESIZE( "GET_SIZE"));
+			_commandHandlers.Add( "GET_SIZE",           new CmdHandlerGETSIZE());
 			_commandHandlers.Add( "GET_FILE_SIZE",      new CmdHandlerGETFILESIZE());
 			_commandHandlers.Add( "STOP",               new CmdHandlerSTOP());
 		}
@@ -75,6 +74,8 @@ namespace Lormedex.HDNE
 
 			while(( numBytes = _client.Receive( _buffer)) != 0)
 			{
+				retMsg = "ERROR";
+
 				netCommand = Encoding.ASCII.GetString( _buffer, 0, numBytes);
 
 				netCommand = netCommand.Trim();

@@ -152,6 +152,13 @@ namespace Lormedex.HDNE
 
 		public void AddLogMsg( string message)
 		{
+			// The server's threads log too; the log is changed on the window's own thread only.
+			if( this.InvokeRequired)
+			{
+				this.BeginInvoke( new MethodInvoker( delegate{ AddLogMsg( message);}));
+				return;
+			}
+
 			this.txtLog.Text += message + Environment.NewLine;
 			this.txtLog.Select( this.txtLog.Text.Length, 0);
 			this.txtLog.ScrollToCaret();

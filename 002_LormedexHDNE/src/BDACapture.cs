@@ -81,6 +81,7 @@ namespace Lormedex.HDNE
         public bool TuneChannel(int channelNo, String filePath)
         {
             _filePath = filePath;
+            _fileInfo = new FileInfo(filePath);
             int physicalChannel = 0;
             int channelMajor = 0;
             int channelMinor = 0;
