@@ -150,11 +150,12 @@ namespace Lormedex.HDNE
 			{
 				TimeSpan span = new TimeSpan( DateTime.Now.Ticks - _lastMsgTick);
 
-				if( span.Minutes > 5)
+				if( span.TotalMinutes > 5)
 				{
 					Container.AddLogMsg( "Haven't received a Sage Message in 5 minutes - stopping recording");
 
 					Plugin.Stop();
+					_lastMsgTick = DateTime.Now.Ticks;
 				}
 
 				Thread.Sleep( 1000 * 1); // sleep 1 seconds
@@ -171,11 +172,12 @@ namespace Lormedex.HDNE
 			{
 				TimeSpan span = new TimeSpan( DateTime.Now.Ticks - _recordStartTick);
 
-				if( Plugin.IsStarted && span.Seconds > 4 && Plugin.GetFileSize() < 10000)
+				if( Plugin.IsStarted && span.TotalSeconds >= 5 && Plugin.GetFileSize() < 10000)
 				{
 					Container.AddLogMsg( "Haven't recorded anything in 5 seconds retrying");
 
 					Plugin.Retry();
+					_recordStartTick = DateTime.Now.Ticks;
 				}
 
 				Thread.Sleep( 1000 * 1); // sleep 1 seconds

@@ -72,61 +72,66 @@ namespace Lormedex.HDNE
 			string netCommand;
 			string retMsg = "ERROR";
 
-			while(( numBytes = _client.Receive( _buffer)) != 0)
+			try
 			{
-				retMsg = "ERROR";
-
-				netCommand = Encoding.ASCII.GetString( _buffer, 0, numBytes);
-
-				netCommand = netCommand.Trim();
-
-				if( netCommand.IndexOf( Environment.NewLine) != -1)
-					Container.AddLogMsg( "Received net msg without newline!!!" + netCommand);
-
-
-				netCommand = netCommand.Replace( Environment.NewLine, "");
-
-				if( netCommand.StartsWith( "NOOP")) {}
-				else 
-					if( netCommand.StartsWith( "GET_FILE_SIZE")) 
-				{
-					if( _getFileSizeMsgFlag) // only log if flag is set
-						Container.AddLogMsg( "Net Session Msg:" + netCommand);
-				}
-					else
-						Container.AddLogMsg( "Net Session Msg:" + netCommand);
-
-				string curcommand = "No command";
-
-				try
-				{
-					foreach( string command in Session._commandHandlers.Keys)
-					{
-						if ( netCommand.StartsWith( command))
-						{
-							curcommand = command;
-
-							retMsg = ((ICommandHandler) Session._commandHandlers[command]).Process( netCommand, this);
-
-							Server.GetInstance().LastMsgTick = DateTime.Now.Ticks;
-							break;
-						}
-					}
-				}
-				catch( Exception e)
+				while(( numBytes = _client.Receive( _buffer)) != 0)
 				{
 					retMsg = "ERROR";
 
-					Container.AddLogMsg( "CommandHandler Failed:" + curcommand + 
-						" - " + e.Message);
+					netCommand = Encoding.ASCII.GetString( _buffer, 0, numBytes);
+
+					netCommand = netCommand.Trim();
+
+					if( netCommand.IndexOf( Environment.NewLine) != -1)
+						Container.AddLogMsg( "Received net msg without newline!!!" + netCommand);
+
+
+					netCommand = netCommand.Replace( Environment.NewLine, "");
+
+					if( netCommand.StartsWith( "NOOP")) {}
+					else 
+						if( netCommand.StartsWith( "GET_FILE_SIZE")) 
+					{
+						if( _getFileSizeMsgFlag) // only log if flag is set
+							Container.AddLogMsg( "Net Session Msg:" + netCommand);
+					}
+						else
+							Container.AddLogMsg( "Net Session Msg:" + netCommand);
+
+					string curcommand = "No command";
+
+					try
+					{
+						foreach( string command in Session._commandHandlers.Keys)
+						{
+							if ( netCommand.StartsWith( command))
+							{
+								curcommand = command;
+
+								retMsg = ((ICommandHandler) Session._commandHandlers[command]).Process( netCommand, this);
+
+								Server.GetInstance().LastMsgTick = DateTime.Now.Ticks;
+								break;
+							}
+						}
+					}
+					catch( Exception e)
+					{
+						retMsg = "ERROR";
+
+						Container.AddLogMsg( "CommandHandler Failed:" + curcommand + 
+							" - " + e.Message);
+					}
+
+					// send response
+					retMsg += Environment.NewLine;
+					_client.Send( Encoding.ASCII.GetBytes( retMsg));
 				}
-
-				// send response
-				retMsg += Environment.NewLine;
-				_client.Send( Encoding.ASCII.GetBytes( retMsg));
 			}
-
-			_client.Close();
+			finally
+			{
+				_client.Close();
+			}
 		}
 	}
 }
