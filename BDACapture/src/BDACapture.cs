@@ -29,7 +29,7 @@ namespace Lormedex.HDNE
 
         public void SetOptions(IOptions options) { _options = options; }
 
-        public bool Start(String tunerName, String channelNo, String tunnerId, String filePath, String reqQuality)
+        public bool Start(String tunerName, String channelNo, String tunerId, String filePath, String reqQuality)
         {
             // int.Parse throws on a channel number that is not a plain integer.
             return TuneChannel(int.Parse(channelNo), filePath);

@@ -10,7 +10,7 @@ namespace Lormedex.HDNE
     {
         void SetLogHwnd(System.IntPtr hwnd);
         bool Init();
-        bool Start(String tunerName, String channelNo, String tunnerId, String filePath, String reqQuality);
+        bool Start(String tunerName, String channelNo, String tunerId, String filePath, String reqQuality);
         bool TuneChannel(int channelNo, String filePath);
         bool Stop();
         bool Dispose();
