@@ -98,7 +98,7 @@ namespace Lormedex.HDNE
 				}
 				catch( SocketException e)
 				{
-					if( e.ErrorCode != 10004)
+					if( e.SocketErrorCode != SocketError.Interrupted)
 						if (_log.IsErrorEnabled) _log.Error( "HDNE Server: Socket error", e);
 				}
 				catch( Exception e)
@@ -243,7 +243,7 @@ namespace Lormedex.HDNE
 				}
 				catch( SocketException e)
 				{
-					if( e.ErrorCode != 10004)
+					if( e.SocketErrorCode != SocketError.Interrupted)
 						if (_log.IsErrorEnabled) _log.Error( "HDNE Server: Socket error", e);
 				}
 				catch( Exception e)
