@@ -82,9 +82,6 @@ namespace Lormedex.HDNE
         {
             _filePath = filePath;
             _fileInfo = new FileInfo(filePath);
-            int physicalChannel = 0;
-            int channelMajor = 0;
-            int channelMinor = 0;
 
             // The channel and file path are recorded before tuning, so Retry can repeat this call
             // even if it fails.
@@ -97,9 +94,9 @@ namespace Lormedex.HDNE
 
             // Settings keys are the channel number plus a suffix, so channel 7 reads "7.Physical",
             // "7.Major" and "7.Minor". The decimal values are truncated to int.
-            physicalChannel = (int)_options.GetDecimalValue(channelNo.ToString()+".Physical");
-            channelMajor = (int)_options.GetDecimalValue(channelNo.ToString() + ".Major");
-            channelMinor = (int)_options.GetDecimalValue(channelNo.ToString() + ".Minor");
+            int physicalChannel = (int)_options.GetDecimalValue(channelNo.ToString()+".Physical");
+            int channelMajor = (int)_options.GetDecimalValue(channelNo.ToString() + ".Major");
+            int channelMinor = (int)_options.GetDecimalValue(channelNo.ToString() + ".Minor");
 
             Tune(physicalChannel, channelMajor, channelMinor);
 
@@ -107,8 +104,7 @@ namespace Lormedex.HDNE
             // not checked.
             bool ret = StartGraph(filePath);
 
-            if (ret) _isStarted = true;
-            else _isStarted = false;
+            _isStarted = ret;
 
             return ret;
         }
@@ -124,13 +120,12 @@ namespace Lormedex.HDNE
 
         public long GetFileSize()
         {
-            long size = 0;
             if (_fileInfo != null && _fileInfo.Exists)
             {
                 _fileInfo.Refresh();
                 return _fileInfo.Length;
             }
-            else return size;
+            else return 0;
         }
 
         public void SetLogHwnd(System.IntPtr hwnd)
